@@ -141,7 +141,7 @@ namespace Velvotro
                     }
                     if (!atom.Deleted)
                     {
-                        var d = atom.JSON;
+                        dynamic d = atom.JSON;
                         long platform_id = singleton.Database.GetPlatformID(d.platform.ToString());
                         long icon_id = singleton.Database.GetIconByTitleAndPlatformID(d.icon_title.ToString(), platform_id);
                         long category_id = 0;

@@ -69,7 +69,7 @@ namespace Velvotro {
                 }
                 else if (Math.Floor(diff.TotalMinutes) > 0)
                 {
-                    if (Math.Floor(diff.TotalMinutes) == 1) result = result + "1 minte ago"; else result = result + Math.Floor(diff.TotalMinutes) + " minutes ago";
+                    if (Math.Floor(diff.TotalMinutes) == 1) result = result + "1 minute ago"; else result = result + Math.Floor(diff.TotalMinutes) + " minutes ago";
                 }
                 else result = result + "just finished";
             }

@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using Velvotro.Properties;
 using System.Windows.Threading;

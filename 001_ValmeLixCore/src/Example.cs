@@ -1,0 +1,9 @@
+namespace ValmeLix.Core
+{
+    /// <summary>
+    /// The example that a TreeNodeData holds.
+    /// </summary>
+    public class Example
+    {
+    }
+}
