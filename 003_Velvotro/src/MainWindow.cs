@@ -58,7 +58,7 @@ namespace Velvotro
 
         static MainWindow()
         {
-            _host = "http://" + _domain + ":4984/sync_gateway";
+            _host = "https://" + _domain + ":4984/sync_gateway";
         }
 
         /// <summary>
@@ -108,6 +108,8 @@ namespace Velvotro
 
                 _TotalSync = _IDList.Count;
                 int loadcount = 0;
+                // A document that could not be fetched holds LastSeq before it, so the next run fetches it again.
+                bool fetchFailed = false;
                 ThreadPool.SetMaxThreads(10, 10);
                 for (int i = 0; i < _IDList.Count; i++)
                 {
@@ -134,6 +136,7 @@ namespace Velvotro
                         if (atom.doneEvent != null)
                         {
                             atom.doneEvent.WaitOne();
+                            atom.doneEvent.Close();
                         }
                         _IDList.RemoveAt(0);
                         _CurrentSync = _TotalSync - _IDList.Count;
@@ -141,6 +144,11 @@ namespace Velvotro
                     }
                     if (!atom.Deleted)
                     {
+                        if (atom.JSON == null)
+                        {
+                            fetchFailed = true;
+                            continue;
+                        }
                         dynamic d = atom.JSON;
                         long platform_id = singleton.Database.GetPlatformID(d.platform.ToString());
                         long icon_id = singleton.Database.GetIconByTitleAndPlatformID(d.icon_title.ToString(), platform_id);
@@ -202,7 +210,7 @@ namespace Velvotro
                         byte[] data = Convert.FromBase64String(d.data.ToString());
                         singleton.Database.UpdateBinaryDataByID(fileid, data);
                         loadcount++;
-                        if (atom.Seq > Velvotro.Properties.Settings.Default.LastSeq)
+                        if (!fetchFailed && atom.Seq > Velvotro.Properties.Settings.Default.LastSeq)
                         {
                             Velvotro.Properties.Settings.Default.LastSeq = atom.Seq;
                             Velvotro.Properties.Settings.Default.Save();
@@ -212,7 +220,7 @@ namespace Velvotro
                     {
                         singleton.Database.DeleteFileByCouchbaseID(atom.ID);
                         loadcount++;
-                        if (atom.Seq > Velvotro.Properties.Settings.Default.LastSeq)
+                        if (!fetchFailed && atom.Seq > Velvotro.Properties.Settings.Default.LastSeq)
                         {
                             Velvotro.Properties.Settings.Default.LastSeq = atom.Seq;
                             Velvotro.Properties.Settings.Default.Save();
@@ -228,8 +236,11 @@ namespace Velvotro
                 
                 singleton.Database.CalculateThumbnails();
                 Console.WriteLine("Last sequence " + jsonDoc.last_seq.ToString());
-                Velvotro.Properties.Settings.Default.LastSeq = jsonDoc.last_seq;
-                Velvotro.Properties.Settings.Default.Save();
+                if (!fetchFailed)
+                {
+                    Velvotro.Properties.Settings.Default.LastSeq = jsonDoc.last_seq;
+                    Velvotro.Properties.Settings.Default.Save();
+                }
             }
             catch (Exception ex)
             {
@@ -335,7 +346,10 @@ namespace Velvotro
         private void UpdateNotifyIcon(Icon icon)
         {
             System.Drawing.Size his1 = System.Windows.Forms.SystemInformation.SmallIconSize;
+            Icon old = ni.Icon;
             ni.Icon = new Icon(icon,his1);
+            icon.Dispose();
+            if (old != null) old.Dispose();
         }
 
         /// <summary>

@@ -25,6 +25,7 @@ namespace Velvotro {
             // Filled once before the timer starts so the label is not empty for the first second.
             UpdatelIcons();
             mUpdateTimer.Start();
+            Closed += (s, a) => mUpdateTimer.Stop();
         }
 
         private void mUpdateTimerTick(object sender, EventArgs e) {

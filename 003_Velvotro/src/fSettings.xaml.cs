@@ -34,9 +34,12 @@ namespace Velvotro {
 
       RegistryKey rk;
 
-      if (Settings.Default.RunStart) {
-        rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-        rk.SetValue("Velvotro", "\"" + Assembly.GetExecutingAssembly().Location + "\"");
+      using (rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
+        if (Settings.Default.RunStart) {
+          rk.SetValue("Velvotro", "\"" + Assembly.GetExecutingAssembly().Location + "\"");
+        } else {
+          rk.DeleteValue("Velvotro", false);
+        }
       }
 
       if (Settings.Default.ShowInTaskbar) {
@@ -71,7 +74,7 @@ namespace Velvotro {
           String f = System.IO.Path.GetFileName(file);
           try {
             if(!f.Contains("_icons_extended")) { throw new InvalidDataException(); }
-            System.IO.Compression.ZipFile.OpenRead(file);
+            System.IO.Compression.ZipFile.OpenRead(file).Dispose();
           } catch(InvalidDataException) {
             MessageBox.Show(f + " doesn't seem to be a proper archive" + "\r\n" + "\r\n" +
                             "Possible causes:" + "\r\n" +
@@ -128,6 +131,7 @@ namespace Velvotro {
       } else {
         archives.Add(ZipfilePath);
       }
+      c.Dispose();
 
       foreach(String archive in archives) {
         string sZip = System.IO.Path.GetFileName(archive);
