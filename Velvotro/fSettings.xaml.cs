@@ -32,9 +32,7 @@ namespace Velvotro {
       Settings.Default.RunStart = cbRun.IsChecked??false;
       Settings.Default.ShowInTaskbar = cbShowInTaskBar.IsChecked??false;
 
-      RegistryKey rk;
-
-      using (rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
+      using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
         if (Settings.Default.RunStart) {
           rk.SetValue("Velvotro", "\"" + Assembly.GetExecutingAssembly().Location + "\"");
         } else {
@@ -102,7 +100,7 @@ namespace Velvotro {
 
     private void Work() {
       App app = Application.Current as App;
-      System.IO.Compression.ZipArchive c = System.IO.Compression.ZipFile.OpenRead(ZipfilePath);
+      System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(ZipfilePath);
 
       String sFile = System.IO.Path.GetFileName(ZipfilePath);
 
@@ -110,11 +108,11 @@ namespace Velvotro {
 
       UpdateControls("Reading archive", 0, 0);
 
-      if(c.Entries.Count() < 10) {
+      if(zip.Entries.Count() < 10) {
         int i = 1;
-        foreach(var f in c.Entries) {
+        foreach(var f in zip.Entries) {
           try {
-            int count = c.Entries.Count();
+            int count = zip.Entries.Count();
             UpdateControls("Extracting from " + sFile + ": " + i.ToString() + " of " + count.ToString(), i, count);
             String baseDir = System.IO.Path.GetFullPath(TemporaryFolderPath);
             if(!baseDir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) {
@@ -131,19 +129,19 @@ namespace Velvotro {
       } else {
         archives.Add(ZipfilePath);
       }
-      c.Dispose();
+      zip.Dispose();
 
       foreach(String archive in archives) {
         string sZip = System.IO.Path.GetFileName(archive);
 
-        var se = CommonElements.OSTypes.Windows10;
+        var osType = CommonElements.OSTypes.Windows10;
 
         if(sZip.IndexOf("windows8", StringComparison.CurrentCultureIgnoreCase) != -1) {
-          se = CommonElements.OSTypes.Windows81;
+          osType = CommonElements.OSTypes.Windows81;
         } else if(sZip.IndexOf("iOS7", StringComparison.CurrentCultureIgnoreCase) != -1) {
-          se = CommonElements.OSTypes.IOS7;
+          osType = CommonElements.OSTypes.IOS7;
         } else if(sZip.IndexOf("android", StringComparison.CurrentCultureIgnoreCase) != -1) {
-          se = CommonElements.OSTypes.Android4;
+          osType = CommonElements.OSTypes.Android4;
         } else {
           continue;
         }
@@ -153,8 +151,8 @@ namespace Velvotro {
             int i = 1;
             foreach(System.IO.Compression.ZipArchiveEntry f in a.Entries) {
               try {
-                int c2 = a.Entries.Count();
-                UpdateControls("Extracting from " + sZip + ": " + i.ToString() + " of " + c2.ToString(), i, c2);
+                int count = a.Entries.Count();
+                UpdateControls("Extracting from " + sZip + ": " + i.ToString() + " of " + count.ToString(), i, count);
                 String name = System.IO.Path.GetFileName(f.FullName);
 
                 System.IO.Stream s = f.Open();
@@ -168,7 +166,7 @@ namespace Velvotro {
                 } while(len > 0);
                 s.Close();
 
-                app.Database.UpdateBinaryDataForPaid(se, name, buf);
+                app.Database.UpdateBinaryDataForPaid(osType, name, buf);
               } catch { }
               i++;
             }
