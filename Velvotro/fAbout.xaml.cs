@@ -20,7 +20,7 @@ namespace Velvotro {
             lVersion.Content = "Version " + version.ToString(3) + "." + Properties.Settings.Default.LastSeq.ToString();
 
             mUpdateTimer = new DispatcherTimer();
-            mUpdateTimer.Tick += mUpdateTimerTick; ;
+            mUpdateTimer.Tick += mUpdateTimerTick;
             mUpdateTimer.Interval = new TimeSpan(0, 0, 1); //(hours, minutes, seconds)
             // Filled once before the timer starts so the label is not empty for the first second.
             UpdatelIcons();
