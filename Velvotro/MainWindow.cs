@@ -25,20 +25,18 @@ namespace Velvotro
         protected System.Windows.Forms.Timer mUpdateTimer;
         protected BackgroundWorker mUpdateWorker;
         protected System.Windows.Forms.ContextMenu cm;
-        protected System.Windows.Forms.MenuItem mi1;
-        protected System.Windows.Forms.MenuItem mi2;
-        protected System.Windows.Forms.MenuItem mi3;
-        protected System.Windows.Forms.MenuItem mi4;
+        protected System.Windows.Forms.MenuItem miSettings;
+        protected System.Windows.Forms.MenuItem miFaq;
+        protected System.Windows.Forms.MenuItem miVideoTutorial;
+        protected System.Windows.Forms.MenuItem miExit;
         private static string _login = "YOUR_LOGIN";
         private static string _password = "YOUR_PASSWORD";
         private static string _domain = "sync.example";
         private static string _host;
         private static string _sequence = "0";
-        private float XRatio = 1f;
-        private float YRatio = 1f;
         private static long _CurrentSync = 0L;
         private static long _TotalSync = 0L;
-        protected int ci = 1;
+        protected int animationFrame = 1;
 
         public long CurrentSync
         {
@@ -254,15 +252,15 @@ namespace Velvotro
         /// </summary>
         private void mAnimationTimerTick(object sender, EventArgs e)
         {
-            if (ci == 1)
+            if (animationFrame == 1)
             {
                 this.UpdateNotifyIcon(Velvotro.Properties.Resources.updating2);
-                ci = 2;
+                animationFrame = 2;
             }
             else
             {
                 this.UpdateNotifyIcon(Velvotro.Properties.Resources.updating1);
-                ci = 1;
+                animationFrame = 1;
             }
 
             this.ni.Text = "Synchronizing (" + _CurrentSync + " of " + _TotalSync + ")";
@@ -273,8 +271,8 @@ namespace Velvotro
             UpdateAtom atom = a as UpdateAtom;
             try
             {
-                var stuff = Utilities.MakeGet(_host + "/" + atom.ID, _login, _password);
-                atom.JSON = Newtonsoft.Json.JsonConvert.DeserializeObject(stuff);
+                var jsonString = Utilities.MakeGet(_host + "/" + atom.ID, _login, _password);
+                atom.JSON = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
             }
             catch (Exception)
             {
@@ -310,29 +308,29 @@ namespace Velvotro
         /// </summary>
         private void InitializeContextMenu()
         {
-            this.mi1 = new System.Windows.Forms.MenuItem();
-            this.mi2 = new System.Windows.Forms.MenuItem();
-            this.mi3 = new System.Windows.Forms.MenuItem();
-            this.mi4 = new System.Windows.Forms.MenuItem();
+            this.miSettings = new System.Windows.Forms.MenuItem();
+            this.miFaq = new System.Windows.Forms.MenuItem();
+            this.miVideoTutorial = new System.Windows.Forms.MenuItem();
+            this.miExit = new System.Windows.Forms.MenuItem();
             this.cm = new System.Windows.Forms.ContextMenu();
             // Initialize cm
-            this.cm.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] { this.mi1, this.mi2, this.mi3, this.mi4 });
-            // Initialize mi1
-            this.mi1.Index = 0;
-            this.mi1.Text = "Settings...";
-            this.mi1.Click += new EventHandler(this.mi1_Click);
-            // Initialize mi2
-            this.mi2.Index = 1;
-            this.mi2.Text = "FAQ";
-            this.mi2.Click += new EventHandler(this.mi2_Click);
-            // Initialize mi3
-            this.mi3.Index = 2;
-            this.mi3.Text = "Video Tutorial";
-            this.mi3.Click += new EventHandler(this.mi3_Click);
-            // Initialize mi4
-            this.mi4.Index = 3;
-            this.mi4.Text = "Exit";
-            this.mi4.Click += new EventHandler(this.mi4_Click);
+            this.cm.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] { this.miSettings, this.miFaq, this.miVideoTutorial, this.miExit });
+            // Initialize miSettings
+            this.miSettings.Index = 0;
+            this.miSettings.Text = "Settings...";
+            this.miSettings.Click += new EventHandler(this.miSettings_Click);
+            // Initialize miFaq
+            this.miFaq.Index = 1;
+            this.miFaq.Text = "FAQ";
+            this.miFaq.Click += new EventHandler(this.miFaq_Click);
+            // Initialize miVideoTutorial
+            this.miVideoTutorial.Index = 2;
+            this.miVideoTutorial.Text = "Video Tutorial";
+            this.miVideoTutorial.Click += new EventHandler(this.miVideoTutorial_Click);
+            // Initialize miExit
+            this.miExit.Index = 3;
+            this.miExit.Text = "Exit";
+            this.miExit.Click += new EventHandler(this.miExit_Click);
             ni = new System.Windows.Forms.NotifyIcon();
             this.UpdateNotifyIcon(Velvotro.Properties.Resources.tray_icon);
             ni.Visible = true;
@@ -345,9 +343,9 @@ namespace Velvotro
         /// </summary>
         private void UpdateNotifyIcon(Icon icon)
         {
-            System.Drawing.Size his1 = System.Windows.Forms.SystemInformation.SmallIconSize;
+            System.Drawing.Size iconSize = System.Windows.Forms.SystemInformation.SmallIconSize;
             Icon old = ni.Icon;
-            ni.Icon = new Icon(icon,his1);
+            ni.Icon = new Icon(icon,iconSize);
             icon.Dispose();
             if (old != null) old.Dispose();
         }
@@ -401,36 +399,36 @@ namespace Velvotro
             {
                 this.ni.Dispose();
                 this.cm.Dispose();
-                this.mi1.Dispose();
-                this.mi2.Dispose();
-                this.mi3.Dispose();
-                this.mi4.Dispose();
+                this.miSettings.Dispose();
+                this.miFaq.Dispose();
+                this.miVideoTutorial.Dispose();
+                this.miExit.Dispose();
             }
         }
 
         /// <summary>
         /// Обработка контекстного меню
         /// </summary>
-        public void mi4_Click(object sender, EventArgs e)
+        public void miExit_Click(object sender, EventArgs e)
         {
             // Выходим
             this.RealExit = true; 
             this.Close();
         }
 
-        private void mi3_Click(object sender, EventArgs e)
+        private void miVideoTutorial_Click(object sender, EventArgs e)
         {
             //Уходим на видетутор
             Process.Start("http://www.appsite.example/tutorial/");
         }
 
-        private void mi2_Click(object sender, EventArgs e)
+        private void miFaq_Click(object sender, EventArgs e)
         {
             //Уходим на FAQ
             Process.Start("http://www.appsite.example/faq/");
         }
 
-        private void mi1_Click(object sender, EventArgs e)
+        private void miSettings_Click(object sender, EventArgs e)
         {
             //Вызываем настройки
             fSettings f1 = new fSettings();
@@ -453,21 +451,21 @@ namespace Velvotro
                 );
                 if (!WasMoved)
                 {
-                    int w1, h1;
-                    Utilities.TransformToPixels(this.Width, this.Height, out w1, out h1);
+                    int width, height;
+                    Utilities.TransformToPixels(this.Width, this.Height, out width, out height);
 
-                    int xoffset = 5; //Отступ от нижнего края            
+                    int offset = 5; //Отступ от нижнего края            
                     Rectangle screenPos = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).WorkingArea;
-                    Rectangle srcPos = GetTrayRectangle();
+                    Rectangle trayPos = GetTrayRectangle();
                     int x, y;
-                    if (srcPos.Left + w1 + xoffset > (screenPos.Left + screenPos.Width))
-                        x = (screenPos.Left + screenPos.Width) - w1 - xoffset;
-                    else if (srcPos.Left < screenPos.Left) x = screenPos.Left + xoffset;
-                    else x = srcPos.Left;
-                    if (srcPos.Top + h1 + xoffset > (screenPos.Top + screenPos.Height))
-                        y = (screenPos.Top + screenPos.Height)- h1 - xoffset;
-                    else if (srcPos.Top < screenPos.Top) y = screenPos.Top + xoffset;
-                    else y = srcPos.Top;
+                    if (trayPos.Left + width + offset > (screenPos.Left + screenPos.Width))
+                        x = (screenPos.Left + screenPos.Width) - width - offset;
+                    else if (trayPos.Left < screenPos.Left) x = screenPos.Left + offset;
+                    else x = trayPos.Left;
+                    if (trayPos.Top + height + offset > (screenPos.Top + screenPos.Height))
+                        y = (screenPos.Top + screenPos.Height)- height - offset;
+                    else if (trayPos.Top < screenPos.Top) y = screenPos.Top + offset;
+                    else y = trayPos.Top;
                     double xPos, yPos;
                     Utilities.TransformToPoints(x, y, out xPos, out yPos);
                     this.Left = xPos;
